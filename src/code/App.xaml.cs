@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Fifa08Launcher;
+
+public partial class App : Application
+{
+}
