@@ -196,7 +196,7 @@ public partial class GoalNetWindow : Window
         ShowTexture();
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource LoadPicture(string path)
+    internal static System.Windows.Media.Imaging.BitmapSource LoadPicture(string path)
     {
         var image = new System.Windows.Media.Imaging.BitmapImage();
         image.BeginInit();

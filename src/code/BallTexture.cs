@@ -108,7 +108,7 @@ public static class BallTexture
         return Recolor(rx2, null);
     }
 
-    private static bool Recolor(byte[] rx2, Func<int, int>? map)
+    internal static bool Recolor(byte[] rx2, Func<int, int>? map)
     {
         // Find the block data through the chunk markers: the format is in the low 6 bits of the
         // second header word, width and height in 13-bit fields of the third.

@@ -61,12 +61,12 @@ public static class RefereeKit
         Regex.Matches(System.Text.Encoding.Latin1.GetString(rx2, 0, Math.Min(rx2.Length, 4096)), @"[\w.]+\.Raster")
             .Select(m => m.Value).ToList();
 
-    private static (int R, int G, int B) Rgb(int c)
+    internal static (int R, int G, int B) Rgb(int c)
     {
         return ((c >> 11 & 31) * 255 / 31, (c >> 5 & 63) * 255 / 63, (c & 31) * 255 / 31);
     }
 
-    private static int To565(int r, int g, int b)
+    internal static int To565(int r, int g, int b)
     {
         r = Math.Clamp(r, 0, 255); g = Math.Clamp(g, 0, 255); b = Math.Clamp(b, 0, 255);
         return (r * 31 + 127) / 255 << 11 | (g * 63 + 127) / 255 << 5 | (b * 31 + 127) / 255;
