@@ -82,16 +82,19 @@ public sealed class XboxIso : IDisposable
     /// <summary>Part of one file, from an offset within it.</summary>
     public byte[] Read(Entry file, long offset, int length) => ReadAt(file.Start + offset, length);
 
-    /// <summary>Writes every file under the target folder, with its folders.</summary>
+    /// <summary>Writes every file under the target folder, with its folders; a name that would leave it is refused.</summary>
     public void ExtractTo(string targetFolder, IProgress<double> progress, CancellationToken token)
     {
         long done = 0, total = Math.Max(1, TotalSize);
         byte[] buffer = new byte[1 << 20];
+        string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetFolder)) + Path.DirectorySeparatorChar;
         progress.Report(0);
         foreach (Entry file in Files)
         {
             token.ThrowIfCancellationRequested();
-            string path = Path.Combine(targetFolder, file.Path);
+            string path = Path.GetFullPath(Path.Combine(root, file.Path));
+            if (!path.StartsWith(root, StringComparison.Ordinal))
+                throw new InvalidDataException($"The disc image names a file outside its folders: {file.Path}");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             using FileStream output = File.Create(path);
             stream.Position = file.Start;

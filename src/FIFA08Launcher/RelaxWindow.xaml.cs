@@ -137,7 +137,7 @@ public partial class RelaxWindow : Window
     {
         const int rate = 22050, seconds = 24;
         var rnd = new Random(7);
-        var n = rate * seconds;
+        var n = rate * seconds + rate / 2;                                      // and the half second that the tail takes over
         var data = new short[n];
         double v = 0;
         for (var i = 0; i < n; i++)
@@ -156,13 +156,13 @@ public partial class RelaxWindow : Window
         using (var w = new BinaryWriter(ms))
         {
             w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
-            w.Write((uint)(36 + n * 2));
+            w.Write((uint)(36 + (n - cross) * 2));
             w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
             w.Write((uint)16); w.Write((ushort)1); w.Write((ushort)1);
             w.Write((uint)rate); w.Write((uint)(rate * 2)); w.Write((ushort)2); w.Write((ushort)16);
             w.Write(System.Text.Encoding.ASCII.GetBytes("data"));
-            w.Write((uint)(n * 2));
-            foreach (var s in data) w.Write(s);
+            w.Write((uint)((n - cross) * 2));
+            foreach (var s in data.AsSpan(cross)) w.Write(s);                   // the tail has faded into the first half second, so play on from its end
         }
         return ms.ToArray();
     }

@@ -37,6 +37,17 @@ public class DiscTests
     }
 
     [Fact]
+    public void AnEntryNamedToLeaveTheGameFolderIsNotWritten()
+    {
+        string folder = Make.Folder(), image = Path.Combine(folder, "fifa08.iso");
+        Make.Iso(image, 0, ("default.xex", new byte[10]), ("../outside.txt", new byte[] { 1 }));
+        using var iso = new XboxIso(image);
+        Assert.Throws<InvalidDataException>(() =>
+            iso.ExtractTo(Path.Combine(folder, "Game"), new Seen(), CancellationToken.None));
+        Assert.False(File.Exists(Path.Combine(folder, "outside.txt")));
+    }
+
+    [Fact]
     public void AFileThatIsNotAnXboxImageIsRefused()
     {
         string path = Path.Combine(Make.Folder(), "other.iso");
