@@ -82,7 +82,7 @@ public static class BallTexture
         return result;
     }
 
-    private static uint D(byte[] b, int at) =>
+    private static uint Be(byte[] b, int at) =>
         ((uint)b[at] << 24) | ((uint)b[at + 1] << 16) | ((uint)b[at + 2] << 8) | b[at + 3];
 
     /// <summary>
@@ -118,11 +118,11 @@ public static class BallTexture
             if (rx2.AsSpan(at, 8).SequenceEqual(marker)) offsets.Add(at + 8);
         if (offsets.Count == 0) return false;
         int h0 = offsets[0];
-        if ((D(rx2, h0 + 4) & 63) != 18u) return false;  // not 565
-        bool swapped = (D(rx2, h0 + 4) >> 6 & 3) == 1u;  // the chunk stores its pixel bytes swapped
-        int width = (int)(D(rx2, h0 + 8) & 0x1FFF) + 1;
-        int height = (int)(D(rx2, h0 + 8) >> 13 & 0x1FFF) + 1;
-        int data = (int)D(rx2, 40);
+        if ((Be(rx2, h0 + 4) & 63) != 18u) return false;  // not 565
+        bool swapped = (Be(rx2, h0 + 4) >> 6 & 3) == 1u;  // the chunk stores its pixel bytes swapped
+        int width = (int)(Be(rx2, h0 + 8) & 0x1FFF) + 1;
+        int height = (int)(Be(rx2, h0 + 8) >> 13 & 0x1FFF) + 1;
+        int data = (int)Be(rx2, 40);
         int size = Math.Max(width / 4, 32) * Math.Max(height / 4, 32) * 8;
         int end = Math.Min(rx2.Length, data + size + size / 2);
         if (data <= 0 || data >= end) return false;
@@ -263,16 +263,16 @@ public static class BallTexture
     /// <summary>An icy blue that keeps the patch's lightness.</summary>
     private static int Ice(int c)
     {
-        double dc = (c >> 11 & 31) * 255 / 31.0, g = (c >> 5 & 63) * 255 / 63.0, b = (c & 31) * 255 / 31.0;
-        double t = Math.Clamp((0.3 * dc + 0.59 * g + 0.11 * b - 20) / 110, 0, 1);
-        double r = 90 + 110 * t, gg = 150 + 80 * t, bb = 230 + 25 * t;
-        return ((int)(r * 31 / 255 + .5) << 11) | ((int)(gg * 63 / 255 + .5) << 5) | (int)(bb * 31 / 255 + .5);
+        double r = (c >> 11 & 31) * 255 / 31.0, g = (c >> 5 & 63) * 255 / 63.0, b = (c & 31) * 255 / 31.0;
+        double t = Math.Clamp((0.3 * r + 0.59 * g + 0.11 * b - 20) / 110, 0, 1);
+        double iceR = 90 + 110 * t, iceG = 150 + 80 * t, iceB = 230 + 25 * t;
+        return ((int)(iceR * 31 / 255 + .5) << 11) | ((int)(iceG * 63 / 255 + .5) << 5) | (int)(iceB * 31 / 255 + .5);
     }
 
     private static int Bright(int c)
     {
-        double dc = (c >> 11 & 31) * 255 / 31.0, g = (c >> 5 & 63) * 255 / 63.0, b = (c & 31) * 255 / 31.0;
-        double t = 150 + 100 * Math.Clamp((0.3 * dc + 0.59 * g + 0.11 * b - 20) / 110, 0, 1);
+        double r = (c >> 11 & 31) * 255 / 31.0, g = (c >> 5 & 63) * 255 / 63.0, b = (c & 31) * 255 / 31.0;
+        double t = 150 + 100 * Math.Clamp((0.3 * r + 0.59 * g + 0.11 * b - 20) / 110, 0, 1);
         return ((int)(t * 31 / 255 + .5) << 11) | ((int)(t * 63 / 255 + .5) << 5) | (int)(t * 31 / 255 + .5);
     }
 

@@ -189,8 +189,8 @@ public partial class MainWindow : Window
         if (!loaded || (CrowdBox.SelectedItem as ComboBoxItem)?.Tag as string != "1")
             return;
 
-        string? crowd = FindGame().Data;
-        if (crowd == null || File.Exists(PesCrowd.OutputPath(crowd)))
+        string? data = FindGame().Data;
+        if (data == null || File.Exists(PesCrowd.OutputPath(data)))
             return;     // no game files yet, or the crowd was already made
 
         OpenFileDialog disc = new()
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         {
             Cursor = Cursors.Wait;
             StatusText.Text = "Making the PES 6 crowd sound...";
-            PesCrowd.Build(disc.FileName, crowd);
+            PesCrowd.Build(disc.FileName, data);
             StatusText.Text = "PES 6 crowd ready. Press Play.";
         }
         catch (Exception error)

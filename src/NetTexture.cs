@@ -62,17 +62,17 @@ public static class NetTexture
 
     public static BitmapSource Decode(byte[] rx2)
     {
-        var L = Parse(rx2);
-        int bw = L.Width / 4, bh = L.Height / 4;
-        var px = new byte[L.Width * L.Height * 4];
+        var layout = Parse(rx2);
+        int bw = layout.Width / 4, bh = layout.Height / 4;
+        var px = new byte[layout.Width * layout.Height * 4];
         for (int by = 0; by < bh; by++)
             for (int bx = 0; bx < bw; bx++)
             {
-                int o = L.DataStart + (L.Tiled ? TiledOffset(bx, by, Math.Max(bw, 32))
-                                               : (by * bw + bx) * 8);
+                int o = layout.DataStart + (layout.Tiled ? TiledOffset(bx, by, Math.Max(bw, 32))
+                                                         : (by * bw + bx) * 8);
                 var blk = new byte[8];
                 Array.Copy(rx2, o, blk, 0, 8);
-                if (L.Swap)
+                if (layout.Swap)
                     for (int i = 0; i < 8; i += 2) (blk[i], blk[i + 1]) = (blk[i + 1], blk[i]);
                 int c0 = blk[0] | blk[1] << 8, c1 = blk[2] | blk[3] << 8;
                 uint idx = BitConverter.ToUInt32(blk, 4);
@@ -81,12 +81,12 @@ public static class NetTexture
                     for (int x = 0; x < 4; x++)
                     {
                         var c = pal[(int)(idx >> 2 * (y * 4 + x)) & 3];
-                        int i = ((by * 4 + y) * L.Width + bx * 4 + x) * 4;
+                        int i = ((by * 4 + y) * layout.Width + bx * 4 + x) * 4;
                         px[i] = c.B; px[i + 1] = c.G; px[i + 2] = c.R; px[i + 3] = c.A;
                     }
             }
-        var img = BitmapSource.Create(L.Width, L.Height, 96, 96, PixelFormats.Bgra32, null,
-                                      px, L.Width * 4);
+        var img = BitmapSource.Create(layout.Width, layout.Height, 96, 96, PixelFormats.Bgra32, null,
+                                      px, layout.Width * 4);
         img.Freeze();
         return img;
     }
@@ -99,23 +99,23 @@ public static class NetTexture
     /// the base image; levels that would not fit in it are left out.</param>
     public static byte[] Encode(byte[] template, BitmapSource picture, int maxBytes = int.MaxValue)
     {
-        var L = Parse(template);
+        var layout = Parse(template);
         var rx2 = (byte[])template.Clone();
-        int w = L.Width, h = L.Height, at = L.DataStart;
+        int w = layout.Width, h = layout.Height, at = layout.DataStart;
         while (w >= 4 && h >= 4)
         {
             int bw = w / 4, bh = h / 4;
             int pitch = Math.Max(bw, 32), level = pitch * Math.Max(bh, 32) * 8;
             // Stop before writing past the file or past the room allowed for the chain.
-            if (at + level > rx2.Length || at + level - L.DataStart > maxBytes) break;
+            if (at + level > rx2.Length || at + level - layout.DataStart > maxBytes) break;
             byte[] px = Pixels(picture, w, h);
             for (int by = 0; by < bh; by++)
                 for (int bx = 0; bx < bw; bx++)
                 {
                     var blk = EncodeBlock(px, w, bx * 4, by * 4);
-                    if (L.Swap)
+                    if (layout.Swap)
                         for (int i = 0; i < 8; i += 2) (blk[i], blk[i + 1]) = (blk[i + 1], blk[i]);
-                    int o = at + (L.Tiled ? TiledOffset(bx, by, pitch) : (by * bw + bx) * 8);
+                    int o = at + (layout.Tiled ? TiledOffset(bx, by, pitch) : (by * bw + bx) * 8);
                     Array.Copy(blk, 0, rx2, o, 8);
                 }
             at += level;

@@ -48,7 +48,7 @@ public static class PesCrowd
         // Doubled to 48 kHz by interpolating between neighbouring frames.
         int frames = crowd!.Length / 2;
         var raw = new byte[frames * 2 * 2 * 2];
-        int at2 = 0;
+        int o = 0;
         for (int i = 0; i < frames * 2; i++)
         {
             int f = i >> 1;
@@ -58,8 +58,8 @@ public static class PesCrowd
             {
                 short v = (short)Math.Clamp((int)(crowd[2 * f + c] * (1 - t) + crowd[2 * g + c] * t),
                     short.MinValue, short.MaxValue);
-                raw[at2++] = (byte)v;
-                raw[at2++] = (byte)(v >> 8);
+                raw[o++] = (byte)v;
+                raw[o++] = (byte)(v >> 8);
             }
         }
 
@@ -253,8 +253,8 @@ public static class PesNet
         int count = (int)LE(head, 4);
         if (count <= 6) throw new InvalidDataException("cv.img on this disc is not what PES 6 has.");
         var table = iso.Read(file, 8, count * 8);
-        uint at = LE(table, 48), sz = LE(table, 52);               // the archive's 7th entry
-        var wad = Blobs(Wesys(iso.Read(file, at, (int)sz))).Skip(5).FirstOrDefault()
+        uint at = LE(table, 48), size = LE(table, 52);               // the archive's 7th entry
+        var wad = Blobs(Wesys(iso.Read(file, at, (int)size))).Skip(5).FirstOrDefault()
             ?? throw new InvalidDataException("The PES 6 net was not found on this disc.");
 
         // Paletted images: a 16-byte header, a 256-colour palette, then one byte per pixel.
@@ -267,18 +267,18 @@ public static class PesNet
             if (w != 256 || h != 256) continue;
 
             var original = new byte[256 * 256 * 4];
-            int cols = 0, rows = 0;
+            int seeThrough = 0, solid = 0;
             long brightness = 0;
             for (int v = 0; v < 256 * 256; v++)
             {
                 int p = i + 16 + wad[i + 16 + 1024 + v] * 4;
                 Array.Copy(wad, p, original, v * 4, 4);
-                if (wad[p + 3] < 64) cols++;
-                else { rows++; brightness += wad[p] + wad[p + 1] + wad[p + 2]; }
+                if (wad[p + 3] < 64) seeThrough++;
+                else { solid++; brightness += wad[p] + wad[p + 1] + wad[p + 2]; }
             }
-            double shown = (double)cols / (256 * 256);
+            double seeThroughShare = (double)seeThrough / (256 * 256);
             // A net is mostly see-through and what it shows is bright; everything else is not.
-            if (shown > 0.5 && shown < 0.95 && rows > 0 && brightness / (3.0 * rows) > 150)
+            if (seeThroughShare > 0.5 && seeThroughShare < 0.95 && solid > 0 && brightness / (3.0 * solid) > 150)
                 return original;
         }
         throw new InvalidDataException("The PES 6 net was not found on this disc.");

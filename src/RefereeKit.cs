@@ -34,24 +34,24 @@ public static class RefereeKit
 
     private static bool IsReferee(string name) => Name.IsMatch(name);
 
-    private static uint D(byte[] b, int at) =>
+    private static uint Be(byte[] b, int at) =>
         (uint)b[at] << 24 | (uint)b[at + 1] << 16 | (uint)b[at + 2] << 8 | b[at + 3];
 
     /// <summary>Where each raster's stored texture starts and ends.</summary>
     private static List<(int Start, int End)> Rasters(byte[] rx2)
     {
         var found = new List<(int, int)>();
-        int block = (int)D(rx2, 40);
-        int table = (int)D(rx2, 48), n = (int)D(rx2, 32);
+        int block = (int)Be(rx2, 40);
+        int table = (int)Be(rx2, 48), n = (int)Be(rx2, 32);
         if (block <= 0 || table <= 0 || n <= 0 || n > 1000 || table + n * 24 > rx2.Length)
             return found;
         for (int i = 0; i < n; i++)
         {
             int at = table + i * 24;
-            if (D(rx2, at + 20) != 0x10011)
+            if (Be(rx2, at + 20) != 0x10011)
                 continue;
-            int start = block + (int)D(rx2, at);
-            int length = (int)D(rx2, at + 8);
+            int start = block + (int)Be(rx2, at);
+            int length = (int)Be(rx2, at + 8);
             if (start + length <= rx2.Length) found.Add((start, start + length));
         }
         return found;
@@ -131,15 +131,15 @@ public static class RefereeKit
         bool interpolating = c0 > c1;
 
         int n0 = map(c0), n1 = map(c1);
-        bool keep = false;
+        bool flip = false;
         if (interpolating && n0 <= n1)
         {
-            if (n0 == n1) { if (n0 < 65535) n0++; else n1--; } else keep = true;
+            if (n0 == n1) { if (n0 < 65535) n0++; else n1--; } else flip = true;
         }
         else if (!interpolating && n0 > n1)
-            keep = true;
+            flip = true;
 
-        if (keep)
+        if (flip)
         {
             (n0, n1) = (n1, n0);
             uint old = (uint)(U16(at + 4) | U16(at + 6) << 16), indices = 0;
@@ -174,9 +174,9 @@ public static class RefereeKit
         {
             var (_, r, g, b) = Colors[color];
             var added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            for (int bh = 0; bh <= 6; bh++)
+            for (int archive = 0; archive <= 6; archive++)
             {
-                var path = Path.Combine(dataFolder, $"data{bh}.big");
+                var path = Path.Combine(dataFolder, $"data{archive}.big");
                 if (!File.Exists(path)) continue;
                 foreach (var e in BigArchive.Entries(path))
                 {

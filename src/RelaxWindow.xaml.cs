@@ -76,8 +76,8 @@ public partial class RelaxWindow : Window
 
         // Two dark colors moving slowly around the hue wheel, a lap every two
         // minutes, a third of a turn apart.
-        Top.Color = Drift(t / 120, 0.35, 0.3);
-        Bottom.Color = Drift(t / 120 + 0.33, 0.3, 0.28);
+        TopStop.Color = Drift(t / 120, 0.35, 0.3);
+        BottomStop.Color = Drift(t / 120 + 0.33, 0.3, 0.28);
 
         if (endAt is { } end)
         {
