@@ -100,9 +100,9 @@ public static class BallTexture
     }
 
     /// <summary>Chooses the banded colour for a fraction along the width.</summary>
-    private static System.Func<double, (byte R, byte G, byte B)> painter = Hue;
+    private static Func<double, (byte R, byte G, byte B)> painter = Hue;
 
-    private static bool Banded(byte[] rx2, System.Func<double, (byte R, byte G, byte B)> colorAt)
+    private static bool Banded(byte[] rx2, Func<double, (byte R, byte G, byte B)> colorAt)
     {
         painter = colorAt;
         return Recolor(rx2, null);
@@ -163,7 +163,7 @@ public static class BallTexture
     /// Runs one block's two endpoint colours through whatever the caller says, keeping the block's
     /// mode: when the mapped colours change order they are swapped and the 2-bit indices remapped.
     /// </summary>
-    private static void MapBlock(byte[] d, int at, bool swap, System.Func<int, int> map)
+    private static void MapBlock(byte[] d, int at, bool swap, Func<int, int> map)
     {
         // The chunk stores its pixel bytes reversed, so a 5-6-5 value is read and written with its
         // two bytes in the other order and the arithmetic is otherwise untouched.
@@ -233,8 +233,7 @@ public static class BallTexture
                 try { entries.Add((name, NetTexture.Encode(content, picture, 163840))); } catch (InvalidDataException) { }
             }
         }
-        else
-        if (color > 0 && color < Colors.Length)
+        else if (color > 0 && color < Colors.Length)
         {
             (_, byte r, byte g, byte b) = Colors[color];
             foreach ((string name, string archive, BigArchive.Entry entry) in Originals(dataFolder))

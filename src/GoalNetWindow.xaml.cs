@@ -147,7 +147,7 @@ public partial class GoalNetWindow : Window
 
     private void ShowTextureChoice(string setting)
     {
-        if (setting.StartsWith("style:") && int.TryParse(setting["style:".Length..], out int style) && style >= 0 && style < 8)
+        if (setting.StartsWith("style:") && int.TryParse(setting["style:".Length..], out int style) && style >= 0 && style < NetTexture.Count)
         {
             TextureBox.SelectedIndex = style + 1;
         }
@@ -215,11 +215,11 @@ public partial class GoalNetWindow : Window
         {
             return null;
         }
-        byte[][] files = new byte[8][];
+        byte[][] files = new byte[NetTexture.Count][];
         if (chosen == PictureTexture)
         {
             var picture = LoadPicture(picturePath);
-            for (int stadium = 0; stadium < 8; stadium++)
+            for (int stadium = 0; stadium < NetTexture.Count; stadium++)
             {
                 files[stadium] = NetTexture.Encode(NetTexture.Original(dataFolder, stadium), picture, int.MaxValue);
             }
@@ -229,7 +229,7 @@ public partial class GoalNetWindow : Window
             var (_, r, g, b) = NetColors[chosen - PictureTexture - 1];
             byte[] texture = (byte[])NetTexture.Original(dataFolder, 0).Clone();
             BallTexture.Tint(texture, r, g, b);
-            for (int stadium = 0; stadium < 8; stadium++)
+            for (int stadium = 0; stadium < NetTexture.Count; stadium++)
             {
                 files[stadium] = texture;
             }
@@ -237,7 +237,7 @@ public partial class GoalNetWindow : Window
         else
         {
             byte[] texture = NetTexture.Original(dataFolder, chosen - 1);
-            for (int stadium = 0; stadium < 8; stadium++)
+            for (int stadium = 0; stadium < NetTexture.Count; stadium++)
             {
                 files[stadium] = texture;
             }

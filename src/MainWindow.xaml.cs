@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         SetColors(ChristmasOn);
         InitializeComponent();
         // never taller than the screen
-        MaxHeight = System.Windows.SystemParameters.WorkArea.Height;
+        MaxHeight = SystemParameters.WorkArea.Height;
         ApplyChristmasLook();
         LoadIntoControls();
         UpdateStatus();
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
 
     private void LoadIntoControls()
     {
-        ((settings.Fullscreen ? FullscreenRadio : WindowRadio).IsChecked) = true;
+        (settings.Fullscreen ? FullscreenRadio : WindowRadio).IsChecked = true;
         RemoveWindowSizesThatDoNotFit();
         SelectByContent(WindowSizeBox, settings.WindowSize);
         MonitorBox.Items.Add(new ComboBoxItem { Content = "Default", Tag = 0 });
@@ -252,8 +252,8 @@ public partial class MainWindow : Window
             Path.Combine(here, "Game"),                                                  // the ISO copy, next to the launcher
             Path.GetFullPath(Path.Combine(here, "..", "..", "..", "..", "game", "assets"))   // repo checkout
         };
-        string? exe = exes.FirstOrDefault(p => !string.IsNullOrEmpty(p) && File.Exists(p!));
-        string? data = datas.FirstOrDefault(p => !string.IsNullOrEmpty(p) && File.Exists(Path.Combine(p!, "default.xex")));
+        string? exe = exes.FirstOrDefault(p => !string.IsNullOrEmpty(p) && File.Exists(p));
+        string? data = datas.FirstOrDefault(p => !string.IsNullOrEmpty(p) && File.Exists(Path.Combine(p, "default.xex")));
         return (exe, data);
     }
 

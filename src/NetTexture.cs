@@ -207,13 +207,13 @@ public static class NetTexture
     public static void WriteMod(string dataFolder, IReadOnlyList<byte[]> textures)
     {
         string archive = Path.Combine(dataFolder, "data7.big");
-        var ours = Enumerable.Range(0, 8).Select(FileName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var ours = Enumerable.Range(0, Count).Select(FileName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var files = new List<(string Name, byte[] Data)>();
         if (File.Exists(archive))
             foreach (var e in BigArchive.Entries(archive))
                 if (!ours.Contains(e.Name)) files.Add((e.Name, BigArchive.Read(archive, e)));
         if (textures != null)
-            for (int n = 0; n < 8; n++) files.Add((FileName(n), textures[n]));
+            for (int n = 0; n < Count; n++) files.Add((FileName(n), textures[n]));
         if (files.Count == 0)
         {
             File.Delete(archive);

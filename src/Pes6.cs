@@ -174,7 +174,7 @@ public static class PesNet
     public static void Build(string isoPath, string dataFolder)
     {
         var net = HexagonNet(isoPath);
-        var changes = new Dictionary<string, byte[]>();
+        var changes = new Dictionary<string, byte[]?>();
         foreach (var name in Files)
         {
             var original = BigArchive.Find(dataFolder, name, false)
